@@ -170,6 +170,7 @@ namespace QuarerenDemoCustomDraw
             // Convert.ToInt32 rounds each span separately, so the summed widths can differ from
             // the client width by a pixel.
             height = Convert.ToInt32(uHeight * rateTy[0]);
+            _layoutPreview(lastX, lastY, width, height);
             lastY += height;
 
             width = Convert.ToInt32(uWidth * rateBy[0]);
@@ -449,10 +450,10 @@ namespace QuarerenDemoCustomDraw
                     arr[6] = (ushort)(width / 8);
                     arr[7] = (ushort)(height * 2 / 8);
                     _mtStruct.Head.ShieldFlags = 1;
-                    _mtStruct.GMO.measureflags = xxxmeasureflags.MEASUREFLAGS_MAXTEMP | xxxmeasureflags.MEASUREFLAGS_MINTEMP;
-                    _mtStruct.LMOArray[0].measureflags = xxxmeasureflags.MEASUREFLAGS_MAXTEMP | xxxmeasureflags.MEASUREFLAGS_MINTEMP;
+                    _mtStruct.GMO.measureflags = xxxmeasureflags.track_max | xxxmeasureflags.track_min;
+                    _mtStruct.LMOArray[0].measureflags = xxxmeasureflags.track_max | xxxmeasureflags.track_min;
                     _mtStruct.LMOArray[0].emmi = 97;
-                    _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.MEASURETYPE_PATH;
+                    _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.rectangle;
                     _mtStruct.LMOArray[0].points = 4;
                     arr = _mtStruct.LMOArray[0].xydata;
                     arr[0] = (ushort)(width * 3 / 8);
@@ -474,7 +475,7 @@ namespace QuarerenDemoCustomDraw
                     break;
                 case 1:
                     Ctl ctl = new Ctl();
-                    ctl.Type = CtlType.SETFFCMODE;
+                    ctl.Type = CtlType.CtlType_ManaulFFC;
                     ret = QuarerenSDK.Quareren_SendControl(_userHandle, ref ctl);
                     break;
             }

@@ -478,12 +478,12 @@ namespace QuarerenDemoWinForm
 
                         {
                             _mtStruct.GMO.measureflags =
-                                xxxmeasureflags.Using | xxxmeasureflags.AlwaysShow;
+                                xxxmeasureflags.track_max | xxxmeasureflags.track_min;
 
                             _mtStruct.LMOArray[0].measureflags =
-                                xxxmeasureflags.Using | xxxmeasureflags.AlwaysShow;
+                                xxxmeasureflags.track_max | xxxmeasureflags.track_min;
                             _mtStruct.LMOArray[0].emmi = 97;
-                            _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.Sqaure;
+                            _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.rectangle;
                             _mtStruct.LMOArray[0].points = 4;
                             var xydata = _mtStruct.LMOArray[0].xydata;
                             // Same corner order as the shield box. With dw=384, dh=288 the region
@@ -516,7 +516,7 @@ namespace QuarerenDemoWinForm
                 case 1:
                     {
                         Ctl ctl = new Ctl();
-                        ctl.Type = CtlType.MANUAL_CORRECTION;
+                        ctl.Type = CtlType.CtlType_ManaulFFC;
                         ret = QuarerenSDK.Quareren_SendControl(_userHandle, ref ctl);
                     }
                     break;

@@ -328,11 +328,11 @@ namespace QuarerenDemoWpf
                     xyary[6] = (UInt16)(w / 8); xyary[7] = (UInt16)(h * 2 / 8);
                     _mtStruct.Head.ShieldFlags = 1;
 
-                    _mtStruct.GMO.measureflags = xxxmeasureflags.xxxGMO_SHOW_ALL;
+                    _mtStruct.GMO.measureflags = xxxmeasureflags.track_max | xxxmeasureflags.track_min;
 
-                    _mtStruct.LMOArray[0].measureflags = xxxmeasureflags.xxxGMO_SHOW_ALL;
+                    _mtStruct.LMOArray[0].measureflags = xxxmeasureflags.track_max | xxxmeasureflags.track_min;
                     _mtStruct.LMOArray[0].emmi = 97;
-                    _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.xxxMT_RECTANGLE;
+                    _mtStruct.LMOArray[0].measuretype = xxxmeasuretype.rectangle;
                     _mtStruct.LMOArray[0].points = 4;
                     // Rectangle corners from 3/8 to 5/8 of the width and 4/8 to 7/8 of the height.
                     // For 384x288: x 144..240, y 144..252.

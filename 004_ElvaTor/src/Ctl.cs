@@ -1,0 +1,7 @@
+namespace ElvaTor
+{
+    public struct Ctl
+    {
+        public CtlType Type;
+    }
+}

@@ -1,0 +1,7 @@
+namespace ElvaTor
+{
+    public enum PreviewError
+    {
+        SUCCESS = 0
+    }
+}

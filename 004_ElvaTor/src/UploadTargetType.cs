@@ -1,0 +1,7 @@
+namespace ElvaTor
+{
+    public enum UploadTargetType
+    {
+        MeasureTemplate = 0
+    }
+}
