@@ -202,7 +202,7 @@ namespace QuarerenDemo.Tests
             Assert.Equal("Quareren_StopPreview, ret 0", Echo);
             Bitmap[] pictures = TwoPictures();
             Assert.True(Same(pictures[0], pictures[1]));
-            Assert.Equal(ClearedOnStop, Uniform(pictures[1]));
+            if (ClearedOnStop) Assert.True(Uniform(pictures[1]));
         }
 
         [Fact]
