@@ -34,6 +34,7 @@
 
 #define SENSOR_W 384
 #define SENSOR_H 288
+#define MAX_CAMERAS 64
 #define MAX_USERS 64
 #define MAX_PREVIEWS 16
 #define TEMPLATE_SIZE 2872
@@ -112,10 +113,10 @@ static int list_cameras(uint32_t *ips, int max)
 
 static int camera_at(const char *text, uint32_t *ip)
 {
-    uint32_t ips[64];
+    uint32_t ips[MAX_CAMERAS];
     struct in_addr addr;
     if (!text || inet_pton(AF_INET, text, &addr) != 1) return 0;
-    int count = list_cameras(ips, 64);
+    int count = list_cameras(ips, MAX_CAMERAS);
     for (int i = 0; i < count; i++) {
         if (ips[i] == addr.s_addr) { *ip = addr.s_addr; return 1; }
     }
@@ -355,11 +356,17 @@ static int valid_user(int user)
     return user >= 0 && user < MAX_USERS && g_users[user].used;
 }
 
+/* The preview behind a handle, or NULL; call with g_lock held. */
+static Preview *preview_at(int preview)
+{
+    return preview >= 0 && preview < MAX_PREVIEWS ? g_previews[preview] : NULL;
+}
+
 /* The preview behind a handle, locked, with g_lock held: unlock both after use. */
 static Preview *lock_preview(int preview)
 {
     pthread_mutex_lock(&g_lock);
-    Preview *p = preview >= 0 && preview < MAX_PREVIEWS ? g_previews[preview] : NULL;
+    Preview *p = preview_at(preview);
     if (p) pthread_mutex_lock(&p->lock);
     else pthread_mutex_unlock(&g_lock);
     return p;
@@ -415,7 +422,7 @@ EXPORT int Quareren_InitSDK(void)
 EXPORT int Quareren_StopPreview(int preview)
 {
     pthread_mutex_lock(&g_lock);
-    Preview *p = preview >= 0 && preview < MAX_PREVIEWS ? g_previews[preview] : NULL;
+    Preview *p = preview_at(preview);
     if (p) g_previews[preview] = NULL;
     pthread_mutex_unlock(&g_lock);
     if (!p) return QE_HANDLE;
@@ -435,8 +442,8 @@ EXPORT int Quareren_FreeSDK(void)
 /* The cameras answer at once, so no more of timeout is waited. */
 EXPORT int Quareren_DiscoverCameras2(int timeout, DiscoverCameraResp2 *resps, int maxCount)
 {
-    uint32_t ips[64];
-    int count = list_cameras(ips, maxCount < 64 ? maxCount : 64);
+    uint32_t ips[MAX_CAMERAS];
+    int count = list_cameras(ips, maxCount < MAX_CAMERAS ? maxCount : MAX_CAMERAS);
     for (int i = 0; i < count; i++) resps[i].CameraIp = ips[i];
     return count;
 }

@@ -219,35 +219,35 @@ namespace QuarerenDemo.Tests
             }
         }
 
-        [Fact]
-        public void Begin_and_End_Save_mp4_record_the_preview()
+        /// <summary>
+        /// Plays temperature, then Begin and End on a Save button with ms between; returns the
+        /// recorded file.
+        /// </summary>
+        private string Record(string button, string extension, int ms)
         {
             Login();
             Click("btnPlayTemp");
-            Click("btnSaveMp4");
+            Click(button);
             string file = EchoedFile();
-            Assert.Equal("End Save .mp4", Text("btnSaveMp4"));
-            Thread.Sleep(1000);
-            Click("btnSaveMp4");
+            Assert.Equal("End Save " + extension, Text(button));
+            Thread.Sleep(ms);
+            Click(button);
             Assert.Equal("Quareren_EndSave, ret 0", Echo);
-            Assert.Equal("Begin Save .mp4", Text("btnSaveMp4"));
-            byte[] mp4 = File.ReadAllBytes(file);
+            Assert.Equal("Begin Save " + extension, Text(button));
+            return file;
+        }
+
+        [Fact]
+        public void Begin_and_End_Save_mp4_record_the_preview()
+        {
+            byte[] mp4 = File.ReadAllBytes(Record("btnSaveMp4", ".mp4", 1000));
             Assert.Equal("ftyp", System.Text.Encoding.ASCII.GetString(mp4, 4, 4));
         }
 
         [Fact]
         public void Begin_and_End_Save_stream_record_the_temperatures()
         {
-            Login();
-            Click("btnPlayTemp");
-            Click("btnSaveStream");
-            string file = EchoedFile();
-            Assert.Equal("End Save .stream", Text("btnSaveStream"));
-            Thread.Sleep(500);
-            Click("btnSaveStream");
-            Assert.Equal("Quareren_EndSave, ret 0", Echo);
-            Assert.Equal("Begin Save .stream", Text("btnSaveStream"));
-            byte[] stream = File.ReadAllBytes(file);
+            byte[] stream = File.ReadAllBytes(Record("btnSaveStream", ".stream", 500));
             Assert.Equal(384, BitConverter.ToInt32(stream, 0));
             Assert.Equal(288, BitConverter.ToInt32(stream, 4));
             int frame = 384 * 288 * 4;
