@@ -215,7 +215,7 @@ namespace QuarerenDemoCustomDraw
 
             lastX = 0; lastY += height;
 
-            width = this.Width;
+            width = size.Width;
             height = Convert.ToInt32(uHeight * rateTy[4]);
             tbEcho.SetBounds(lastX, lastY, width, height);
         }
@@ -250,10 +250,12 @@ namespace QuarerenDemoCustomDraw
         void btnLogin_Click(Object sender, EventArgs e)
         {
             // A non-negative _userHandle means logged in, and the same button toggles between
-            // login and logout. The handle is reset to -1 whatever Quareren_Logout returns.
+            // login and logout. A running preview is stopped first. The handle is reset to -1
+            // whatever Quareren_Logout returns.
             if (0 <= this._userHandle)
             {
                 // Logout camera.
+                this._stopPlay();
                 int ret = QuarerenSDK.Quareren_Logout(_userHandle);
                 _userHandle = -1;
                 btnLogin.Text = Const_btnLogin;
@@ -313,11 +315,13 @@ namespace QuarerenDemoCustomDraw
 
         void _stopPlay()
         {
-            // EndUpdate runs even when no preview is active. The handle is reset to -1 whatever
-            // StopPreview returns.
+            // EndUpdate runs even when no preview is active. Recordings of the preview are ended
+            // first. The handle is reset to -1 whatever StopPreview returns.
             tempCanvas.EndUpdate();
             if (0 <= this._previewHandle)
             {
+                if (_flags.HasFlag(ShellViewFlags.SaveMp4)) btnSaveMp4_Click(this, EventArgs.Empty);
+                if (_flags.HasFlag(ShellViewFlags.SaveStream)) btnSaveStream_Click(this, EventArgs.Empty);
                 int ret = QuarerenSDK.Quareren_StopPreview(_previewHandle);
                 _previewHandle = -1;
                 tbEcho.Text = string.Format("Quareren_StopPreview, ret {0}", ret);
@@ -482,11 +486,13 @@ namespace QuarerenDemoCustomDraw
         }
 
         /// <summary>
-        /// The preview is stopped while the form and its canvas still exist.
+        /// The preview is stopped while the form and its canvas still exist, then the camera is
+        /// logged out.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
             this._stopPlay();
+            if (0 <= this._userHandle) QuarerenSDK.Quareren_Logout(_userHandle);
             base.OnClosing(e);
         }
 

@@ -225,7 +225,7 @@ namespace QuarerenDemoWinForm
 
             x = 0; y += ch;
 
-            cw = Width;
+            cw = sz.Width;
             ch = Convert.ToInt32(w_h * heights15[4]);
             tbEcho.SetBounds(x, y, cw, ch);
         }
@@ -260,9 +260,10 @@ namespace QuarerenDemoWinForm
         private void btnLogin_Click(object sender, EventArgs e)
         {
             // A non-negative _userHandle means logged in, so the button toggles between logout and
-            // login.
+            // login. A running preview is stopped before the logout.
             if (_userHandle >= 0)
             {
+                _stopPlay();
                 var ret = QuarerenSDK.Quareren_Logout(_userHandle);
                 _userHandle = -1;
                 btnLogin.Text = Const_btnLogin;
@@ -304,6 +305,9 @@ namespace QuarerenDemoWinForm
         {
             if (_previewHandle >= 0)
             {
+                // Recordings of the preview are ended first.
+                if (_flags.HasFlag(ShellViewFlags.SaveMp4)) btnSaveMp4_Click(this, EventArgs.Empty);
+                if (_flags.HasFlag(ShellViewFlags.SaveStream)) btnSaveStream_Click(this, EventArgs.Empty);
                 var n = QuarerenSDK.Quareren_StopPreview(_previewHandle);
                 // The handle is cleared whatever Quareren_StopPreview returns, so a failed stop is
                 // not retried.
@@ -525,8 +529,10 @@ namespace QuarerenDemoWinForm
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // Stops the preview while hwndPreview and the callback delegate still exist.
+            // Stops the preview while hwndPreview and the callback delegate still exist, then
+            // logs out of the camera.
             _stopPlay();
+            if (_userHandle >= 0) QuarerenSDK.Quareren_Logout(_userHandle);
 
             base.OnClosing(e);
         }

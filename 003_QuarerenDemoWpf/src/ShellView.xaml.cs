@@ -112,9 +112,11 @@ namespace QuarerenDemoWpf
         
         private void btnLogin_Click(object sender, RoutedEventArgs e)
         {
-            // Toggle. The handle is dropped even if logout reports an error.
+            // Toggle. A running preview is stopped first. The handle is dropped even if logout
+            // reports an error.
             if( _userHandle >= 0 )
             {
+                _stopPlay();
                 int ret = QuarerenSDK.Quareren_Logout(_userHandle);
                 _userHandle = -1;
                 this.btnLogin.Content = Const_btnLogin;
@@ -168,8 +170,11 @@ namespace QuarerenDemoWpf
         {
             if (_previewHandle < 0) return;
 
-            // The canvas is cleared first. The handle is reset even if stopping fails.
+            // The canvas is cleared and recordings are ended first. The handle is reset even if
+            // stopping fails.
             this.tempCanvas.EndUpdate();
+            if (_flags.HasFlag(ShellViewFlags.SaveMp4)) btnSaveMp4_Click(this, null);
+            if (_flags.HasFlag(ShellViewFlags.SaveStream)) btnSaveStream_Click(this, null);
             int ret = QuarerenSDK.Quareren_StopPreview(_previewHandle);
             _previewHandle = -1;
             this.tbEcho.Text = string.Format("Quareren_StopPreview, ret {0}", ret);
@@ -365,8 +370,9 @@ namespace QuarerenDemoWpf
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            // Stops the preview so no more frames are queued to a closing window.
+            // Stops the preview so no more frames are queued to a closing window, then logs out.
             _stopPlay();
+            if( _userHandle >= 0 ) QuarerenSDK.Quareren_Logout(_userHandle);
             base.OnClosing(e);
         }
     }

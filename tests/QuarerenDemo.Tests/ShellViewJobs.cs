@@ -257,6 +257,25 @@ namespace QuarerenDemo.Tests
         }
 
         [Fact]
+        public void Stop_ends_the_recordings_so_the_next_preview_begins_new_ones()
+        {
+            Login();
+            Click("btnPlayTemp");
+            Click("btnSaveMp4");
+            Click("btnSaveStream");
+            Assert.Equal("End Save .mp4", Text("btnSaveMp4"));
+            Assert.Equal("End Save .stream", Text("btnSaveStream"));
+            Click("btnStop");
+            Assert.Equal("Begin Save .mp4", Text("btnSaveMp4"));
+            Assert.Equal("Begin Save .stream", Text("btnSaveStream"));
+            Click("btnPlayTemp");
+            Click("btnSaveMp4");
+            Assert.StartsWith("Quareren_BeginSave", Echo);
+            Click("btnSaveStream");
+            Assert.StartsWith("Quareren_BeginSave", Echo);
+        }
+
+        [Fact]
         public void Save_buttons_do_nothing_without_a_preview()
         {
             Login();
@@ -291,11 +310,21 @@ namespace QuarerenDemo.Tests
         }
 
         [Fact]
-        public void Logout_while_playing_echoes_the_preview_error()
+        public void Logout_while_playing_stops_the_preview_first()
         {
             Login();
             Click("btnPlayTemp");
             Click("btnLogin");
+            Assert.Equal("Quareren_Logout, ret 0", Echo);
+            Assert.Equal(-1, Field<int>("_previewHandle"));
+        }
+
+        [Fact]
+        public void A_preview_whose_session_ends_echoes_the_preview_error()
+        {
+            Login();
+            Click("btnPlayTemp");
+            QuarerenSDK.Quareren_Logout(Field<int>("_userHandle"));
             Assert.True(WaitFor(() => Regex.IsMatch(Echo, @"^PreviewCallback, errorCode -?[1-9]\d*$")), Echo);
         }
 
