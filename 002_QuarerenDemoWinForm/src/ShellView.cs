@@ -99,9 +99,9 @@ namespace QuarerenDemoWinForm
         {
             // Insets the control by a sixth of the cell width and an eighth of its height on each
             // side. A 156x40 cell gives a 104x30 control offset by (26,5).
-            int middle = width / 6;
-            int rows = height / 8;
-            ctl.SetBounds(x + middle, y + rows, width - 2 * middle, height - 2 * rows);
+            int offsetWidth = width / 6;
+            int offsetHeight = height / 8;
+            ctl.SetBounds(x + offsetWidth, y + offsetHeight, width - 2 * offsetWidth, height - 2 * offsetHeight);
         }
 
         private void _layoutPreview(int x, int y, int width, int height)
@@ -111,10 +111,10 @@ namespace QuarerenDemoWinForm
 
             // Until a preview has set OutputWidth and OutputHeight, they are zero and the preview
             // fills the whole given area unscaled.
-            int x2 = x;
-            int y2 = y;
-            int width2 = width;
-            int height2 = height;
+            int newX = x;
+            int newY = y;
+            int newWidth = width;
+            int newHeight = height;
             
             // 根据形状确认预览区域
 
@@ -128,21 +128,21 @@ namespace QuarerenDemoWinForm
                 {
                     // Integer division truncates. 391*384/288 = 521, and the video is centred with
                     // (800-521)/2 = 139 pixels of margin on the left.
-                    width2 = height * vw / vh;
-                    height2 = height;
-                    y2 = y;
-                    x2 = x + (width - width2) / 2;
+                    newWidth = height * vw / vh;
+                    newHeight = height;
+                    newY = y;
+                    newX = x + (width - newWidth) / 2;
                 }
                 else
                 {
-                    width2 = width;
-                    height2 = width * vh / vw;
-                    x2 = x;
-                    y2 = y + (height - height2) / 2;
+                    newWidth = width;
+                    newHeight = width * vh / vw;
+                    newX = x;
+                    newY = y + (height - newHeight) / 2;
                 }
             }
 
-            hwndPreview.SetBounds(x2, y2, width2, height2);
+            hwndPreview.SetBounds(newX, newY, newWidth, newHeight);
         }
 
         private void layout()
@@ -153,80 +153,80 @@ namespace QuarerenDemoWinForm
 
             // The grid is 5 equal columns and 14 height units. The preview takes 10 units, and
             // each of the four rows below takes 1.
-            var widths14 = new[]
+            var rateBy = new[]
             {
                 1.0, 1.0, 1.0, 1.0, 1.0
             };
 
-            var heights15 = new[]
+            var rateTy = new[]
             {
                 10.0, 1.0, 1.0, 1.0, 1.0
             };
 
-            var w_w = cw / 5.0;
-            var w_h = ch / 14.0;
+            var uWidth = cw / 5.0;
+            var uHeight = ch / 14.0;
 
             int x = 0, y = 0;
 
-            // With a client height of 560, w_h = 40, so the preview gets 400 pixels and each row
-            // gets 40.
-            ch = Convert.ToInt32(w_h * heights15[0]);
+            // With a client height of 560, uHeight = 40, so the preview gets 400 pixels and each
+            // row gets 40.
+            ch = Convert.ToInt32(uHeight * rateTy[0]);
             _layoutPreview(x, y, cw, ch);
 
             y += ch;
 
-            cw = Convert.ToInt32(w_w * widths14[0]);
-            ch = Convert.ToInt32(w_h * heights15[1]);
+            cw = Convert.ToInt32(uWidth * rateBy[0]);
+            ch = Convert.ToInt32(uHeight * rateTy[1]);
             setBounds(btnUrl, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * (widths14[1] + widths14[2] + widths14[3] + widths14[4]));
+            cw = Convert.ToInt32(uWidth * (rateBy[1] + rateBy[2] + rateBy[3] + rateBy[4]));
             tbUrl.SetBounds(x, y, cw, ch);
 
             x = 0; y += ch;
 
-            cw = Convert.ToInt32(w_w * widths14[0]);
-            ch = Convert.ToInt32(w_h * heights15[2]);
+            cw = Convert.ToInt32(uWidth * rateBy[0]);
+            ch = Convert.ToInt32(uHeight * rateTy[2]);
             setBounds(btnLogin, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[1]);
+            cw = Convert.ToInt32(uWidth * rateBy[1]);
             setBounds(btnPlayVideo, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[2]);
+            cw = Convert.ToInt32(uWidth * rateBy[2]);
             setBounds(btnPlayTemp, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[3]);
+            cw = Convert.ToInt32(uWidth * rateBy[3]);
             setBounds(btnStop, x, y, cw, ch);
 
             x = 0; y += ch;
 
-            cw = Convert.ToInt32(w_w * widths14[0]);
-            ch = Convert.ToInt32(w_h * heights15[3]);
+            cw = Convert.ToInt32(uWidth * rateBy[0]);
+            ch = Convert.ToInt32(uHeight * rateTy[3]);
             setBounds(btnSaveJpgx, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[1]);
+            cw = Convert.ToInt32(uWidth * rateBy[1]);
             setBounds(btnSaveMp4, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[2]);
+            cw = Convert.ToInt32(uWidth * rateBy[2]);
             setBounds(btnSaveStream, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[3]);
+            cw = Convert.ToInt32(uWidth * rateBy[3]);
             setBounds(cmbTest, x, y, cw, ch);
             x = x + cw;
 
-            cw = Convert.ToInt32(w_w * widths14[4]);
+            cw = Convert.ToInt32(uWidth * rateBy[4]);
             setBounds(btnTest, x, y, cw, ch);
 
             x = 0; y += ch;
 
             cw = sz.Width;
-            ch = Convert.ToInt32(w_h * heights15[4]);
+            ch = Convert.ToInt32(uHeight * rateTy[4]);
             tbEcho.SetBounds(x, y, cw, ch);
         }
 
@@ -308,11 +308,11 @@ namespace QuarerenDemoWinForm
                 // Recordings of the preview are ended first.
                 if (_flags.HasFlag(ShellViewFlags.SaveMp4)) btnSaveMp4_Click(this, EventArgs.Empty);
                 if (_flags.HasFlag(ShellViewFlags.SaveStream)) btnSaveStream_Click(this, EventArgs.Empty);
-                var n = QuarerenSDK.Quareren_StopPreview(_previewHandle);
+                var ret = QuarerenSDK.Quareren_StopPreview(_previewHandle);
                 // The handle is cleared whatever Quareren_StopPreview returns, so a failed stop is
                 // not retried.
                 _previewHandle = -1;
-                tbEcho.Text = string.Format("Quareren_StopPreview, ret {0}", n);
+                tbEcho.Text = string.Format("Quareren_StopPreview, ret {0}", ret);
             }
         }
 
@@ -329,14 +329,14 @@ namespace QuarerenDemoWinForm
             // stopped in OnClosing, before the window goes away.
             _previewInfo.Hwnd = hwndPreview.Handle;
 
-            var r2 = QuarerenSDK.Quareren_StartPreview(_userHandle, ref _previewInfo);
-            tbEcho.Text = string.Format("Quareren_StartPreview, ret {0}", r2);
-            if (r2 < 0)
+            var ret = QuarerenSDK.Quareren_StartPreview(_userHandle, ref _previewInfo);
+            tbEcho.Text = string.Format("Quareren_StartPreview, ret {0}", ret);
+            if (ret < 0)
             {
                 return;
             }
 
-            _previewHandle = r2;
+            _previewHandle = ret;
             // Lays out again so _layoutPreview uses the output size now held in _previewInfo.
             layout();
         }
@@ -365,8 +365,8 @@ namespace QuarerenDemoWinForm
             }
 
             var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.jpg";
-            var r2 = QuarerenSDK.Quareren_SaveFrame(_userHandle, fn, 1);
-            tbEcho.Text = string.Format("Quareren_SaveFrame, fn {0}, ret {1}", fn, r2);
+            var ret = QuarerenSDK.Quareren_SaveFrame(_userHandle, fn, 1);
+            tbEcho.Text = string.Format("Quareren_SaveFrame, fn {0}, ret {1}", fn, ret);
         }
 
         private void btnSaveMp4_Click(object sender, EventArgs e)
@@ -376,33 +376,33 @@ namespace QuarerenDemoWinForm
                 return;
             }
 
-            int r2;
+            int ret;
             if (_flags.HasFlag(ShellViewFlags.SaveMp4))
             {
-                r2 = QuarerenSDK.Quareren_EndSave(_previewHandle, 3);
+                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, 3);
                 // The flag is cleared whatever Quareren_EndSave returns. The next click always
                 // begins a new save.
                 _flags = _flags & (~ShellViewFlags.SaveMp4);
 
                 btnSaveMp4.Text = Const_btnSaveMp4;
-                tbEcho.Text = string.Format("Quareren_EndSave, ret {0}", r2);
+                tbEcho.Text = string.Format("Quareren_EndSave, ret {0}", ret);
             }
             else
             {
                 // File names have one-second resolution, so two saves started within the same
                 // second get the same name.
-                var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.mp4"; ;
-                r2 = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 3);
+                var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.mp4";
+                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 3);
 
                 // The flag is set only on a zero return, so a failed begin leaves the button
                 // showing "Begin".
-                if (r2 == 0)
+                if (ret == 0)
                 {
                     _flags = _flags | ShellViewFlags.SaveMp4;
 
                     btnSaveMp4.Text = Const_btnSaveMp42;
                 }
-                tbEcho.Text = string.Format("Quareren_BeginSave, fn {0}, ret {1}", fn, r2);
+                tbEcho.Text = string.Format("Quareren_BeginSave, fn {0}, ret {1}", fn, ret);
             }
         }
 
@@ -413,29 +413,29 @@ namespace QuarerenDemoWinForm
                 return;
             }
 
-            int r2;
+            int ret;
             if (_flags.HasFlag(ShellViewFlags.SaveStream))
             {
-                r2 = QuarerenSDK.Quareren_EndSave(_previewHandle, 2);
+                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, 2);
                 // The flag is cleared whatever Quareren_EndSave returns, as with the .mp4 save.
                 _flags = _flags & (~ShellViewFlags.SaveStream);
 
                 btnSaveStream.Text = Const_btnSaveStream;
-                tbEcho.Text = string.Format("Quareren_EndSave, ret {0}", r2);
+                tbEcho.Text = string.Format("Quareren_EndSave, ret {0}", ret);
             }
             else
             {
-                var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.stream"; ;
-                r2 = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 2);
+                var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.stream";
+                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 2);
 
                 // The flag is set only on a zero return, as with the .mp4 save.
-                if (r2 == 0)
+                if (ret == 0)
                 {
                     _flags = _flags | ShellViewFlags.SaveStream;
 
                     btnSaveStream.Text = Const_btnSaveStream2;
                 }
-                tbEcho.Text = string.Format("Quareren_BeginSave, fn {0}, ret {1}", fn, r2);
+                tbEcho.Text = string.Format("Quareren_BeginSave, fn {0}, ret {1}", fn, ret);
             }
         }
 
