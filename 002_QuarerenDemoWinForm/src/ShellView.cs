@@ -287,7 +287,7 @@ namespace QuarerenDemoWinForm
             int errorCode, ref DataFrame dataFrame, nint customData)
         {
             // A zero error code means a normal frame, and nothing is done with it here.
-            if (errorCode == 0)
+            if (errorCode == (int)PreviewError.SUCCESS)
             {
             }
             else
@@ -343,12 +343,12 @@ namespace QuarerenDemoWinForm
 
         private void btnPlayVideo_Click(object sender, EventArgs e)
         {
-            _startPlay(3);
+            _startPlay((int)PreviewDataType.VIDEODATA);
         }
 
         private void btnPlayTemp_Click(object sender, EventArgs e)
         {
-            _startPlay(2);
+            _startPlay((int)PreviewDataType.TEMPERATUREDATA);
         }
 
         private void btnStop_Click(object sender, EventArgs e)
@@ -379,7 +379,7 @@ namespace QuarerenDemoWinForm
             int ret;
             if (_flags.HasFlag(ShellViewFlags.SaveMp4))
             {
-                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, 3);
+                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, (int)PreviewDataType.VIDEODATA);
                 // The flag is cleared whatever Quareren_EndSave returns. The next click always
                 // begins a new save.
                 _flags = _flags & (~ShellViewFlags.SaveMp4);
@@ -392,7 +392,7 @@ namespace QuarerenDemoWinForm
                 // File names have one-second resolution, so two saves started within the same
                 // second get the same name.
                 var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.mp4";
-                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 3);
+                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, (int)PreviewDataType.VIDEODATA);
 
                 // The flag is set only on a zero return, so a failed begin leaves the button
                 // showing "Begin".
@@ -416,7 +416,7 @@ namespace QuarerenDemoWinForm
             int ret;
             if (_flags.HasFlag(ShellViewFlags.SaveStream))
             {
-                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, 2);
+                ret = QuarerenSDK.Quareren_EndSave(_previewHandle, (int)PreviewDataType.TEMPERATUREDATA);
                 // The flag is cleared whatever Quareren_EndSave returns, as with the .mp4 save.
                 _flags = _flags & (~ShellViewFlags.SaveStream);
 
@@ -426,7 +426,7 @@ namespace QuarerenDemoWinForm
             else
             {
                 var fn = $"{AppPaths.Data}\\{DateTime.Now:yyyyMMdd_HHmmss}.stream";
-                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, 2);
+                ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fn, (int)PreviewDataType.TEMPERATUREDATA);
 
                 // The flag is set only on a zero return, as with the .mp4 save.
                 if (ret == 0)
@@ -511,7 +511,7 @@ namespace QuarerenDemoWinForm
                         // has no old contents to release. Only the first 2872 bytes are uploaded.
                         Marshal.StructureToPtr(_mtStruct, ptr, false);
 
-                        ret = QuarerenSDK.Quareren_UploadMem(_userHandle, 0, ptr, 2872);
+                        ret = QuarerenSDK.Quareren_UploadMem(_userHandle, (int)UploadTargetType.MeasureTemplate, ptr, 2872);
                         // Freed only after Quareren_UploadMem returns, since the upload reads from
                         // ptr.
                         Win32Helper.free(ptr);

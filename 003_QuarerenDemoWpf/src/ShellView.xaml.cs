@@ -143,7 +143,7 @@ namespace QuarerenDemoWpf
         {
             // Runs on the preview thread. Controls may only be touched on the dispatcher thread,
             // so both paths queue work there without waiting.
-            if( errorCode == 0 )
+            if( errorCode == (int)PreviewError.SUCCESS )
             {
                 this.Dispatcher.BeginInvoke( _actUpdateData, dataFrame );
             }
@@ -191,7 +191,7 @@ namespace QuarerenDemoWpf
             int ret = -1;
             // Only temperature (type 2) goes through the transform call; video ignores the
             // transform selection. The transform is fixed when preview starts.
-            if (2 == dataType)
+            if ((int)PreviewDataType.TEMPERATUREDATA == dataType)
             {
                 ret = QuarerenSDK.Quareren_StartPreviewTempTransform(_userHandle, ref _previewInfo, (int)_transformType);
             }
@@ -205,7 +205,7 @@ namespace QuarerenDemoWpf
             _previewHandle = ret;
             int dataWidth = _cameraBasicInfo.DataWidth;
             int dataHeight = _cameraBasicInfo.DataHeight;
-            if( 2 == dataType )
+            if( (int)PreviewDataType.TEMPERATUREDATA == dataType )
             {
                 // A 90° rotation swaps the sides, e.g. 384x288 data arrives as 288x384. Any other
                 // transform keeps the camera's data size.
@@ -229,11 +229,11 @@ namespace QuarerenDemoWpf
         
         private void btnPlayVideo_Click(object sender, RoutedEventArgs e)
         {
-            _startPlay(3);
+            _startPlay((int)PreviewDataType.VIDEODATA);
         }
         private void btnPlayTemp_Click(object sender, RoutedEventArgs e)
         {
-            _startPlay(2);
+            _startPlay((int)PreviewDataType.TEMPERATUREDATA);
         }
         private void btnStop_Click(object sender, RoutedEventArgs e)
         {
@@ -259,7 +259,7 @@ namespace QuarerenDemoWpf
 
             if( _flags.HasFlag(ShellViewFlags.SaveMp4) )
             {
-                int ret=QuarerenSDK.Quareren_EndSave(_previewHandle, 3);
+                int ret=QuarerenSDK.Quareren_EndSave(_previewHandle, (int)PreviewDataType.VIDEODATA);
                 // The flag is cleared whatever EndSave returns, so the button always returns to
                 // Begin.
                 _flags &= ~ ShellViewFlags.SaveMp4;
@@ -269,7 +269,7 @@ namespace QuarerenDemoWpf
             else
             {
                 string fileName = string.Format(@"{0}\{1:yyyyMMdd_HHmmss}.mp4", AppPaths.Data, DateTime.Now);
-                int ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fileName, 3);
+                int ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fileName, (int)PreviewDataType.VIDEODATA);
                 // Only exactly 0 counts as started here, unlike login, which accepts any
                 // non-negative result.
                 if( ret == 0 )
@@ -288,7 +288,7 @@ namespace QuarerenDemoWpf
             if( _flags.HasFlag(ShellViewFlags.SaveStream) )
             {
                 // Save type 2 goes with .stream in both calls.
-                int ret=QuarerenSDK.Quareren_EndSave(_previewHandle, 2);
+                int ret=QuarerenSDK.Quareren_EndSave(_previewHandle, (int)PreviewDataType.TEMPERATUREDATA);
                 _flags &= ~ ShellViewFlags.SaveStream;
                 btnSaveStream.Content = Const_btnSaveStream;
                 tbEcho.Text = string.Format("Quareren_EndSave, ret {0}", ret);
@@ -296,7 +296,7 @@ namespace QuarerenDemoWpf
             else
             {
                 string fileName = string.Format(@"{0}\{1:yyyyMMdd_HHmmss}.stream", AppPaths.Data, DateTime.Now);
-                int ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fileName, 2);
+                int ret = QuarerenSDK.Quareren_BeginSave(_previewHandle, fileName, (int)PreviewDataType.TEMPERATUREDATA);
                 if ( ret == 0 )
                 {
                     _flags |= ShellViewFlags.SaveStream;
@@ -352,7 +352,7 @@ namespace QuarerenDemoWpf
                     // fDeleteOld is false because the block is freshly allocated and holds nothing
                     // to release.
                     Marshal.StructureToPtr(_mtStruct, ptrShieldData, false);
-                    ret = QuarerenSDK.Quareren_UploadMem(_userHandle, 0, ptrShieldData, 2872);
+                    ret = QuarerenSDK.Quareren_UploadMem(_userHandle, (int)UploadTargetType.MeasureTemplate, ptrShieldData, 2872);
                     // Freed as soon as the upload call returns.
                     Win32Helper.free(ptrShieldData);
                     break;

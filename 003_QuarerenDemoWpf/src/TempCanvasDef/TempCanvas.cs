@@ -84,7 +84,7 @@ namespace QuarerenDemoWpf.TempCanvasDef
             if (!_isInited) return;
 
             // Type 2 is temperature; every other type is drawn as video.
-            if (_D2D.dataType == 2)
+            if (_D2D.dataType == (int)PreviewDataType.TEMPERATUREDATA)
             {
                 UpdataData_Temp(ref dataFrame);
             }

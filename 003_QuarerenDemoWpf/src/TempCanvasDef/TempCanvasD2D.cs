@@ -78,7 +78,7 @@ namespace QuarerenDemoWpf.TempCanvasDef
             // For 640x512: stride 2560 bytes, buffer 1310720 bytes.
             this.wbImageBufferSize = dataWidth * dataHeight * 4;
             this.wbImageStride = dataWidth * 4;
-            if (dataType == 2)
+            if (dataType == (int)PreviewDataType.TEMPERATUREDATA)
             {
                 initDataTemp();
             }
