@@ -161,8 +161,8 @@ namespace QuarerenDemoCustomDraw
             double[] rateBy = { 1, 1, 1, 1, 1 };
             double[] rateTy = { 10, 1, 1, 1, 1 };
 
-            double uWidth = width / (double)5;
-            double uHeight = height / (double)14;
+            double uWidth = width / 5.0;
+            double uHeight = height / 14.0;
 
             int lastX = 0;
             int lastY = 0;
