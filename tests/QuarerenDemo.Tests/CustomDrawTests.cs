@@ -4,7 +4,7 @@ using QuarerenDemoCustomDraw;
 namespace QuarerenDemo.Tests
 {
     /// <summary>
-    /// 001: the program draws each frame on its TempCanvas, and Stop clears it.
+    /// QuarerenDemoCustomDraw: the program draws each frame on its TempCanvas, and Stop clears it.
     /// </summary>
     public class CustomDrawTests : ShellViewJobs<ShellView>
     {

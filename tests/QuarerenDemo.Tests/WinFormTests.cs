@@ -4,7 +4,8 @@ using QuarerenDemoWinForm;
 namespace QuarerenDemo.Tests
 {
     /// <summary>
-    /// 002: the SDK draws each frame into the preview panel's window, so the screen is read.
+    /// QuarerenDemoWinForm: the SDK draws each frame into the preview panel's window, so the screen
+    /// is read.
     /// </summary>
     public class WinFormTests : ShellViewJobs<ShellView>
     {
